@@ -181,10 +181,12 @@ namespace DBInstall
 			cmd.StartInfo.RedirectStandardError=true; //同样，错误也可以被重定向输出 
 			cmd.StartInfo.CreateNoWindow=true; //不显示黑色cmd.exe窗口 
 			cmd.Start(); 
+			cmd.BeginOutputReadLine();
+			cmd.BeginErrorReadLine();
 
 			// /t recurses, /e edits the existing list instead of replacing it, /c continues past
-			// errors, and /g grants Everyone full control.
-			cmd.StandardInput.WriteLine(string.Format("cacls   \"{0}\\UpLoadFiles\"   /t   /e   /c   /g   everyone:f",Context.Parameters["targetdir"])); 
+			// errors, and /g grants the site's account change rights.
+			cmd.StandardInput.WriteLine(string.Format("cacls   \"{0}\\UpLoadFiles\"   /t   /e   /c   /g   \"NETWORK SERVICE\":c",Context.Parameters["targetdir"])); 
 			cmd.StandardInput.WriteLine("exit"); 
 			cmd.WaitForExit(); 
 			cmd.Close(); 

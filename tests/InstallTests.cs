@@ -58,7 +58,7 @@ namespace DBInstall.Tests
 			XmlDocument config = new XmlDocument();
 			config.Load(targetdir + "web.config");
 			Assert.Equal(string.Format(Settings, "server=127.0.0.1," + port + ";database=a]b;uid=sa;pwd=pw;"), config["configuration"]["appSettings"].InnerXml);
-			Assert.Equal("777\n", Process.Start(new ProcessStartInfo("stat", "-c%a \"" + targetdir + "UpLoadFiles/sub\"")
+			Assert.Equal("775\n", Process.Start(new ProcessStartInfo("stat", "-c%a \"" + targetdir + "UpLoadFiles/sub\"")
 				{ UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
 		}
 

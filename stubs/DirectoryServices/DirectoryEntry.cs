@@ -34,8 +34,6 @@ namespace System.DirectoryServices
 				Properties["AppRoot"][0] = "/LM" + path.Substring(path.IndexOf('/', 6));
 				Properties["AppIsolated"][0] = (bool)args[0] ? 0 : 1;
 			}
-			else
-				throw new NotSupportedException();
 			return null;
 		}
 
